@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace VideoOptimiser;
+
+public partial class App : Application
+{
+}
