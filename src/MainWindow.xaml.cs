@@ -182,6 +182,7 @@ public partial class MainWindow : Window
         // batch from starting while the first is awaiting.
         if (_isProcessing) return;
         _isProcessing = true;
+        _ffmpeg.ResetCancel();
         SetProcessingUi(true);
 
         // Settings are read once per batch, so changes made mid-batch apply only to the next
@@ -191,7 +192,7 @@ public partial class MainWindow : Window
 
         foreach (var video in files)
         {
-            if (_ffmpeg == null) break;
+            if (_ffmpeg.IsCancelled) break;
             video.Status     = VideoStatus.Processing;
             video.StatusText = "Processing…";
             video.Progress   = 0;

@@ -1,0 +1,9 @@
+namespace VideoOptimiser.Models;
+
+public enum VideoStatus
+{
+    Pending,
+    Processing,
+    Done,
+    Error
+}
