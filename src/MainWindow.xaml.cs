@@ -316,7 +316,8 @@ public partial class MainWindow : Window
                 // Remaining time is estimated as total minus elapsed, e.g. 30 s elapsed at 25%
                 // gives 30 / 0.25 − 30 = 90 s left.
                 var etaSecs = elapsed / (pct / 100.0) - elapsed;
-                TxtEta.Text = etaSecs > 0 ? $"~{TimeSpan.FromSeconds(etaSecs):mm\\:ss} left" : "";
+                // Whole minutes, so an ETA past an hour reads 90:00 rather than 30:00.
+                TxtEta.Text = etaSecs > 0 ? $"~{(int)(etaSecs / 60):00}:{(int)etaSecs % 60:00} left" : "";
             }
 
             // The file being encoded is found by its Processing status, which the batch loop sets

@@ -130,6 +130,8 @@ public sealed class ServiceTests : IDisposable
 
         Assert.False(await _ffmpeg.ProcessVideoAsync(video, Settings()));
         Assert.Contains("Cancelled: long.mp4", _log);
+        // The batch loop reads this to skip the files after the cancelled one.
+        Assert.True(_ffmpeg.IsCancelled);
         Assert.False(File.Exists(Path.Combine(_dir, "long_optimised.mp4")));
         Assert.Equal(video.FileSizeBytes, new FileInfo(video.FilePath).Length);
     }
