@@ -168,7 +168,7 @@ public partial class MainWindow : Window
             .Where(f => f.Status != VideoStatus.Done).ToList();
         if (!selected.Any())
         {
-            System.Windows.MessageBox.Show("No pending files selected.", "Nothing to process",
+            MessageBox.Show("No pending files selected.", "Nothing to process",
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -261,8 +261,8 @@ public partial class MainWindow : Window
 
     // ── Settings events ───────────────────────────────────────────────────────
 
-    private string GetTag(System.Windows.Controls.ComboBox cmb)
-        => (cmb.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "";
+    private string GetTag(ComboBox cmb)
+        => (cmb.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
 
     private void CmbFitToSize_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -343,11 +343,11 @@ public partial class MainWindow : Window
     private async void BtnLogCopy_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrEmpty(LogBox.Text)) return;
-        System.Windows.Clipboard.SetText(LogBox.Text);
-        var btn = (System.Windows.Controls.Button)sender;
+        Clipboard.SetText(LogBox.Text);
+        var btn = (Button)sender;
         btn.Content = "Copied!";
         // The button label returns to its normal text after 1.5 s.
-        await System.Threading.Tasks.Task.Delay(1500);
+        await Task.Delay(1500);
         btn.Content = "Copy all";
     }
 
